@@ -17,6 +17,7 @@ namespace TaltaNo
     {
         public const string DefaultUrl = "https://portal.example/air/";
         public const string AppVersion = "1.1.0";
+        public const string AppDisplayName = "星翼 · SoldaRen Air";
 
         private readonly string initialUrl;
         private readonly EventWaitHandle activateEvent;

@@ -113,14 +113,14 @@ namespace TaltaNo
                 // text is printed in brackets at the end of the OK line.
                 if (!AutoUpdater.RunSelfTest(out updaterDetail))
                 {
-                    Console.WriteLine($"NATIVE_WEBVIEW2_FAIL version=v{AutoUpdater.CurrentVersion} updater=failed detail={updaterDetail}");
+                    Console.WriteLine($"NATIVE_WEBVIEW2_FAIL version=v{AutoUpdater.AppVersion} updater=failed detail={updaterDetail}");
                     Console.Out.Flush();
                     return 5;
                 }
 
                 // arch reports the bitness of this process, not of the operating system.
                 Console.WriteLine(string.Format("NATIVE_WEBVIEW2_OK version=v{0} updater=ready runtime={1} core_sdk={2} winforms_sdk={3} arch={4} [{5}]",
-                    AutoUpdater.CurrentVersion, runtimeVersion, coreSdkVersion, winFormsSdkVersion,
+                    AutoUpdater.AppVersion, runtimeVersion, coreSdkVersion, winFormsSdkVersion,
                     Environment.Is64BitProcess ? "x64" : "x86", updaterDetail));
                 Console.Out.Flush();
                 return 0;
@@ -145,12 +145,12 @@ namespace TaltaNo
             string detail;
             if (!AutoUpdater.RunSelfTest(out detail))
             {
-                Console.WriteLine($"UPDATER_SIM_FAIL version=v{AutoUpdater.CurrentVersion} detail={detail}");
+                Console.WriteLine($"UPDATER_SIM_FAIL version=v{AutoUpdater.AppVersion} detail={detail}");
                 Console.Out.Flush();
                 return 5;
             }
 
-            Console.WriteLine($"UPDATER_SIM_OK version=v{AutoUpdater.CurrentVersion} updater=ready {detail} manifest_url={AutoUpdater.PublishedManifestUrl}");
+            Console.WriteLine($"UPDATER_SIM_OK version=v{AutoUpdater.AppVersion} updater=ready {detail} manifest_url={AutoUpdater.ManifestUrl}");
             Console.Out.Flush();
             return 0;
         }
@@ -237,6 +237,18 @@ namespace TaltaNo
                 MessageBox.Show("已成功卸载「" + MainForm.AppDisplayName + "」。", "卸载完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             return 0;
+        }
+
+        // Like ProbeWebView2Assemblies: creating MainForm makes the JIT load its WebView2 field
+        // types, so that happens in this non-inlined method, never in Main, and --check still
+        // reports missing or empty DLLs.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RunMainForm(string url, System.Threading.EventWaitHandle activateEvent)
+        {
+            using (var form = new MainForm(url, activateEvent))
+            {
+                Application.Run(form);
+            }
         }
 
         [STAThread]
@@ -347,10 +359,7 @@ namespace TaltaNo
                 try
                 {
                     // activateEvent may be null here, and MainForm receives it as it is.
-                    using (var form = new MainForm(url, activateEvent))
-                    {
-                        Application.Run(form);
-                    }
+                    RunMainForm(url, activateEvent);
                 }
                 finally
                 {
