@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -8,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace TaltaNo.Tests
@@ -79,6 +81,28 @@ namespace TaltaNo.Tests
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download);
             }
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "SoldaRenAir-Update-9.0.3.exe")));
+        }
+
+        [Fact]
+        public void Upgrade_button_of_the_update_dialog_hands_over_the_verified_installer()
+        {
+            string readyPath = null;
+            UpdateManifest manifest = Manifest("9.0.4", AutoUpdater.ComputeSha256Hex(new MemoryStream(installer)));
+            using (var dialog = new CinemaUpdateDialog(null, manifest, path => readyPath = path))
+            {
+                dialog.Show();
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "立即一键升级").PerformClick();
+                var wait = System.Diagnostics.Stopwatch.StartNew();
+                while (readyPath == null && wait.Elapsed < TimeSpan.FromSeconds(20))
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+            }
+
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "SoldaRenAir-Update-9.0.4.exe"), readyPath);
+            Assert.Equal(installer, File.ReadAllBytes(readyPath));
+            File.Delete(readyPath);
         }
 
         private UpdateManifest Manifest(string version, string sha256)

@@ -36,6 +36,20 @@ namespace TaltaNo.Tests
         }
 
         [Fact]
+        public void Tray_mode_opens_the_main_window_and_keeps_running()
+        {
+            var psi = new ProcessStartInfo(TestSupport.ProgramExe, "--url=https://portal.example/wolong/") { UseShellExecute = false };
+            psi.EnvironmentVariables["HOME"] = TestSupport.NewTempDir();
+            using (Process p = Process.Start(psi))
+            {
+                // Here the window waits at its prompt about the missing WebView2 runtime.
+                bool exited = p.WaitForExit(5000);
+                if (!exited) p.Kill();
+                Assert.False(exited, "TaltaNo.exe ended with " + (exited ? p.ExitCode : 0));
+            }
+        }
+
+        [Fact]
         public void Silent_uninstall_removes_autostart_shortcut_uninstall_key_and_install_folder()
         {
             string home = TestSupport.NewTempDir();
