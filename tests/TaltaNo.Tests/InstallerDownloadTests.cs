@@ -140,25 +140,16 @@ namespace TaltaNo.Tests
         private static X509Certificate2 MakeCertificate()
         {
             string dir = TestSupport.NewTempDir();
-            OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=localhost");
-            OpenSsl(dir, "pkcs12 -export -out cert.pfx -inkey key.pem -in cert.pem -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-            return new X509Certificate2(Path.Combine(dir, "cert.pfx"), "test");
+            string key = Path.Combine(dir, "key.pem"), cert = Path.Combine(dir, "cert.pem"), pfx = Path.Combine(dir, "cert.pfx");
+            OpenSsl("req -x509 -newkey rsa:2048 -nodes -keyout " + key + " -out " + cert + " -days 2 -subj /CN=localhost");
+            OpenSsl("pkcs12 -export -out " + pfx + " -inkey " + key + " -in " + cert + " -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            return new X509Certificate2(pfx, "test");
         }
 
-        private static void OpenSsl(string dir, string arguments)
+        private static void OpenSsl(string arguments)
         {
-            var psi = new System.Diagnostics.ProcessStartInfo("openssl", arguments)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = dir,
-                RedirectStandardError = true
-            };
-            using (var p = System.Diagnostics.Process.Start(psi))
-            {
-                p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) throw new InvalidOperationException("openssl " + arguments + " failed");
-            }
+            string stdout;
+            if (TestSupport.Run("openssl", arguments, null, out stdout) != 0) throw new InvalidOperationException("openssl " + arguments + " failed");
         }
     }
 }
