@@ -74,7 +74,7 @@ namespace TaltaNo {
             titleLabel.MouseDown += DragDown;
             Controls.Add(titleLabel);
 
-            var subtitle = new Label { Text = "星翼 · SoldaRen Air 原生客户端 v1.1.0", ForeColor = Color.FromArgb(148, 163, 184), BackColor = Color.Transparent, Font = new Font("Microsoft YaHei UI", 8.5f), AutoSize = true, Location = new Point(S(77), S(50)) };
+            var subtitle = new Label { Text = "星翼 · SoldaRen Air 原生客户端 v" + AutoUpdater.AppVersion, ForeColor = Color.FromArgb(148, 163, 184), BackColor = Color.Transparent, Font = new Font("Microsoft YaHei UI", 8.5f), AutoSize = true, Location = new Point(S(77), S(50)) };
             subtitle.MouseDown += DragDown;
             Controls.Add(subtitle);
 

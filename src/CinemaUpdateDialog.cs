@@ -191,7 +191,7 @@ namespace TaltaNo
             // 版本副标题
             Label lblVer = new Label
             {
-                Text = string.Format("当前 v{0}  →  最新 v{1}  ·  支持一键静默平滑升级", "1.1.0", _manifest.Version),
+                Text = string.Format("当前 v{0}  →  最新 v{1}  ·  支持一键静默平滑升级", AutoUpdater.AppVersion, _manifest.Version),
                 ForeColor = Color.FromArgb(148, 163, 184),
                 BackColor = Color.Transparent,
                 Font = new Font("Microsoft YaHei UI", 8.8f),

@@ -178,7 +178,7 @@ namespace TaltaNo
             };
             trayMenu.Items.Add(agentItem);
 
-            this.checkUpdateItem = new ToolStripMenuItem("检查客户端更新 (v1.1.0)");
+            this.checkUpdateItem = new ToolStripMenuItem("检查客户端更新 (v" + AppVersion + ")");
             this.checkUpdateItem.Click += (s, e) => CheckForUpdatesAsync(true);
             trayMenu.Items.Add(this.checkUpdateItem);
 
@@ -355,6 +355,8 @@ namespace TaltaNo
             }
             catch (Exception ex)
             {
+                // 初始化途中已从托盘退出：控件已释放并置空（此后的访问在上方抛出），不再提示
+                if (this.webView == null) return;
                 this.webView.Visible = false;
                 this.loadingLabel.Text = "WebView2 初始化失败：" + ex.Message;
                 this.loadingLabel.Visible = true;
@@ -627,7 +629,7 @@ namespace TaltaNo
                 if (!IsDisposed && checkUpdateItem != null)
                 {
                     checkUpdateItem.Enabled = true;
-                    checkUpdateItem.Text = "检查客户端更新 (v1.1.0)";
+                    checkUpdateItem.Text = "检查客户端更新 (v" + AppVersion + ")";
                 }
             }
         }
