@@ -397,7 +397,7 @@ namespace TaltaNo
             // Timeout bounds getting the response, ReadWriteTimeout each blocking Read of the
             // body; both take the caller's value.
             req.ReadWriteTimeout = timeoutMs;
-            req.UserAgent = "TaltaNo/1.1.0";
+            req.UserAgent = "TaltaNo/" + AppVersion;
             req.Accept = "application/json";
             // 强制无视并清空所有本地及边缘服务器缓存
             req.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
@@ -586,7 +586,7 @@ namespace TaltaNo
             req.Method = "GET";
             req.Timeout = 20000;
             req.ReadWriteTimeout = 30000;
-            req.UserAgent = "TaltaNo/1.1.0";
+            req.UserAgent = "TaltaNo/" + AppVersion;
             req.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
 
             // Abort is what breaks a blocked GetResponse or Read; the aborted call throws
@@ -779,7 +779,7 @@ namespace TaltaNo
                 UpdateManifest parsed = ParseManifest(testJson);
                 if (parsed == null || 
                     parsed.Version != "1.2.0" || 
-                    parsed.Sha256 != "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad" ||
+                    parsed.Sha256 != ExpectedAbcHash ||
                     parsed.Notes.IndexOf("自动更新", StringComparison.Ordinal) < 0)
                 {
                     detail = "json_manifest_parse_mismatch";

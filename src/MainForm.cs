@@ -16,7 +16,7 @@ namespace TaltaNo
     internal sealed class MainForm : Form
     {
         public const string DefaultUrl = "https://portal.example/air/";
-        public const string AppVersion = "1.1.0";
+        public const string AppVersion = AutoUpdater.AppVersion;
         public const string AppDisplayName = "星翼 · SoldaRen Air";
 
         private readonly string initialUrl;
