@@ -161,9 +161,9 @@ namespace TaltaNo
             }
 
             StringBuilder safe = new StringBuilder();
-            // lastDotStripped is true when the last appended character was a dot; it is how runs
+            // lastWasDot is true when the last appended character was a dot; it is how runs
             // of dots collapse to one.
-            bool lastDotStripped = false;
+            bool lastWasDot = false;
             string trimmedRaw = rawVersion.Trim();
             for (int i = 0; i < trimmedRaw.Length; i++)
             {
@@ -177,17 +177,17 @@ namespace TaltaNo
                     c == '_')
                 {
                     safe.Append(c);
-                    lastDotStripped = false;
+                    lastWasDot = false;
                 }
                 else if (c == '.')
                 {
                     // A dot is kept only after some kept character and never twice in a row. Trace
                     // of "../1.2.0": both leading dots are skipped because safe is empty, '/' is
                     // dropped, then "1.2.0" is copied, the value RunSelfTest expects.
-                    if (safe.Length > 0 && !lastDotStripped)
+                    if (safe.Length > 0 && !lastWasDot)
                     {
                         safe.Append(c);
-                        lastDotStripped = true;
+                        lastWasDot = true;
                     }
                 }
             }

@@ -436,7 +436,7 @@ namespace TaltaNo
 
             try
             {
-                string msiPath = await AutoUpdater.DownloadAndVerifyInstallerAsync(
+                string installerPath = await AutoUpdater.DownloadAndVerifyInstallerAsync(
                     _manifest, doReportProgress, _cts.Token);
 
                 // The continuation resumes on the UI thread, but the user may have closed the
@@ -446,7 +446,7 @@ namespace TaltaNo
                 _progressBar.Percent = 100;
                 _lblStatus.ForeColor = Color.FromArgb(52, 211, 153);
                 _lblStatus.Text = "SHA-256 校验通过！正在启动静默升级并重启星翼...";
-                _lblSubStatus.Text = msiPath;
+                _lblSubStatus.Text = installerPath;
 
                 // A successful download clears any stored skip.
                 AutoUpdater.ClearSkippedVersion();
@@ -455,7 +455,7 @@ namespace TaltaNo
 
                 if (!IsDisposed && _onUpgradeReady != null)
                 {
-                    _onUpgradeReady(msiPath);
+                    _onUpgradeReady(installerPath);
                 }
             }
             catch (OperationCanceledException)

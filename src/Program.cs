@@ -198,10 +198,10 @@ namespace TaltaNo
 
             try
             {
-                string desk = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), MainForm.AppDisplayName + ".lnk");
-                if (System.IO.File.Exists(desk)) System.IO.File.Delete(desk);
-                string st = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SoldaRen", MainForm.AppDisplayName + ".lnk");
-                if (System.IO.File.Exists(st)) System.IO.File.Delete(st);
+                string desktopShortcut = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), MainForm.AppDisplayName + ".lnk");
+                if (System.IO.File.Exists(desktopShortcut)) System.IO.File.Delete(desktopShortcut);
+                string startMenuShortcut = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SoldaRen", MainForm.AppDisplayName + ".lnk");
+                if (System.IO.File.Exists(startMenuShortcut)) System.IO.File.Delete(startMenuShortcut);
             }
             catch { }
 
