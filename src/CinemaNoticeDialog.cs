@@ -95,9 +95,9 @@ namespace TaltaNo {
                 };
                 btnRetry.FlatAppearance.BorderColor = Color.FromArgb(46, 62, 96);
                 btnRetry.FlatAppearance.BorderSize = 1;
-                // Keeps the action in a local and closes the dialog before running it, so the
-                // retry code runs only after the dialog has begun closing.
-                btnRetry.Click += (sender, e) => { Action r = _onRetry; Close(); if (r != null) r(); };
+                // Closes the dialog before running the action, so the retry code runs only after
+                // the dialog has begun closing.
+                btnRetry.Click += (sender, e) => { Close(); _onRetry(); };
                 Controls.Add(btnRetry);
             }
 
