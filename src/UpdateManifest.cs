@@ -2,9 +2,6 @@
  * Plain mutable record with public string fields, no validation or behavior; unset fields stay
  * null.
  */
-using System;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace TaltaNo
 {
