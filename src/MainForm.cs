@@ -15,7 +15,6 @@ namespace TaltaNo
     internal sealed class MainForm : Form
     {
         public const string DefaultUrl = "https://portal.example/air/";
-        public const string AppVersion = AutoUpdater.AppVersion;
         public const string AppDisplayName = "星翼 · SoldaRen Air";
 
         private readonly string initialUrl;
@@ -177,7 +176,7 @@ namespace TaltaNo
             };
             trayMenu.Items.Add(agentItem);
 
-            this.checkUpdateItem = new ToolStripMenuItem("检查客户端更新 (v" + AppVersion + ")");
+            this.checkUpdateItem = new ToolStripMenuItem("检查客户端更新 (v" + AutoUpdater.AppVersion + ")");
             this.checkUpdateItem.Click += (s, e) => CheckForUpdatesAsync(true);
             trayMenu.Items.Add(this.checkUpdateItem);
 
@@ -594,7 +593,7 @@ namespace TaltaNo
                 if (shuttingDown || this.IsDisposed) return;
 
                 if (manifest != null
-                    && AutoUpdater.IsNewerVersion(manifest.Version, AppVersion))
+                    && AutoUpdater.IsNewerVersion(manifest.Version, AutoUpdater.AppVersion))
                 {
                     // 静默检查时跳过用户已选择忽略的版本
                     if (!isManual && AutoUpdater.IsVersionSkipped(manifest.Version))
@@ -606,7 +605,7 @@ namespace TaltaNo
                 {
                     ShowCinemaNotice(
                         "当前已是最新版本",
-                        string.Format("当前已是最新版本 v{0}（网页端功能每次打开自动同步最新）", AppVersion),
+                        string.Format("当前已是最新版本 v{0}（网页端功能每次打开自动同步最新）", AutoUpdater.AppVersion),
                         false,
                         null);
                 }
@@ -628,7 +627,7 @@ namespace TaltaNo
                 if (!IsDisposed && checkUpdateItem != null)
                 {
                     checkUpdateItem.Enabled = true;
-                    checkUpdateItem.Text = "检查客户端更新 (v" + AppVersion + ")";
+                    checkUpdateItem.Text = "检查客户端更新 (v" + AutoUpdater.AppVersion + ")";
                 }
             }
         }
